@@ -1,0 +1,1 @@
+// Placeholder for the model list that 1.1.078 adds.

@@ -1,0 +1,1 @@
+// Placeholder for the extension main script, 1.1.077.
