@@ -69,16 +69,17 @@ public class QuickUpgradeTests : TempFolder
     public void CheckUpgradesTheSampleOnceAndThenLeavesItAlone()
     {
         string install = CopySample(Path.Combine(Temp, "HunnyMovira"));
+        var upgraded = Upgraded();
 
         Assert.Equal(0, Run("--check", install));
-        Assert.Equal(Upgraded(), Snapshot(install));
+        Assert.Equal(upgraded, Snapshot(install));
         string target = Regex.Match(File.ReadAllText(Path.Combine(Bundle, "patch-plan.json")), "\"targetIntegrity\": \"(\\w+)\"").Groups[1].Value;
         using (SHA256 sha = SHA256.Create())
             Assert.Equal(target, BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Path.Combine(install, "runtime", "integrity.dat")))).Replace("-", "").ToLowerInvariant());
         Assert.Equal(new[] { install }, Directory.GetDirectories(Temp));
 
         Assert.Equal(0, Run("--check", install));
-        Assert.Equal(Upgraded(), Snapshot(install));
+        Assert.Equal(upgraded, Snapshot(install));
     }
 
     [Fact]
