@@ -94,7 +94,7 @@ internal static class OnlineUpdate
         }
     }
 
-    private static HttpWebResponse OpenConnection(string url, System.Net.IWebProxy proxy, int timeout)
+    private static HttpWebResponse OpenConnection(string url, IWebProxy proxy, int timeout)
     {
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
         // A null proxy makes the first attempt a direct connection.
