@@ -46,8 +46,8 @@ internal static class QuickUpgrade
             {
                 // The process handles are only needed for the count, so they are disposed before
                 // the early return.
-                Process[] aes = Process.GetProcessesByName("AfterFX"); bool open = aes.Length > 0;
-                foreach (Process p in aes) p.Dispose();
+                Process[] afterEffects = Process.GetProcessesByName("AfterFX"); bool open = afterEffects.Length > 0;
+                foreach (Process p in afterEffects) p.Dispose();
                 if (open) { details.Text = "请保存工程、关闭 After Effects，然后再点「开始升级」。"; return; }
                 busy = true; start.Enabled = false; close.Enabled = false;
                 details.Text = "正在核对安装版本和可复用组件…";
